@@ -70,9 +70,9 @@ function T.Run(code, ...) return load(code)(...) end";
             Host.Step(0);
             object[] found = Lua(@"local key, id = ...
                 for i, e in ipairs(Network.events) do
-                    if e[1] == key and e[3] == id then return table.remove(Network.events, i) end
+                    if e[1] == key and e[3] == id then return table.remove(Network.events, i)[2], true end
                 end", key, socketId);
-            if (found.Length > 0) return Lua("return (...)[2]", found[0])[0];
+            if (found.Length > 0) return found[0];
             Thread.Sleep(10);
         }
         throw new Exception("event " + key + " never reached Lua");
@@ -94,6 +94,13 @@ function T.Run(code, ...) return load(code)(...) end";
     }
 
     public static int Port(TcpListener listener) { return ((IPEndPoint)listener.LocalEndpoint).Port; }
+
+    public static int FreePort() {
+        TcpListener listener = Silent();
+        int port = Port(listener);
+        listener.Stop();
+        return port;
+    }
 
     public void Dispose() {
         Net.StopAllHeartPackage();

@@ -374,7 +374,7 @@ namespace LuaFramework {
             hash.Add("eventKey",_event);
             hash.Add("eventValue",data);
             hash.Add("socketId",socketId);
-            sEvents.Enqueue(hash);
+            lock (sEvents) sEvents.Enqueue(hash);
         }
 
         /// <summary>
@@ -389,7 +389,7 @@ namespace LuaFramework {
             hash.Add("eventKey",_event);
             hash.Add("eventValue",data);
             hash.Add("socketId",socketId);
-            sEvents.Enqueue(hash);
+            lock (sEvents) sEvents.Enqueue(hash);
         }
         /// <summary>
         /// Drains the whole queue each frame, so every event queued before this frame is dispatched
@@ -398,7 +398,8 @@ namespace LuaFramework {
         void Update() {
             if (sEvents.Count > 0) {
                 while (sEvents.Count > 0) {
-                    Hashtable _event = sEvents.Dequeue();
+                    Hashtable _event;
+                    lock (sEvents) _event = sEvents.Dequeue();
                     int eventKey = (int)_event["eventKey"];
                     switch(eventKey){
                     // Voice event. Fields must be read in the same order SendVoiceMessage writes
