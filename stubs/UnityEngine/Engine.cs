@@ -61,7 +61,7 @@ namespace UnityEngine {
     /// Step with the seconds a frame takes, so waits cost no real time.
     /// </summary>
     public static class Host {
-        public static double time;
+        private static double time;
         private static long frame;
         internal static bool quitRequested;
         private static readonly List<MonoBehaviour> behaviours = new List<MonoBehaviour>();
