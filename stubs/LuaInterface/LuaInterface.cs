@@ -19,7 +19,7 @@ namespace LuaInterface {
         public LuaException(string message) : base(message) { }
     }
 
-    /// <summary>Bytes that reach Lua as a string.</summary>
+    /// <summary>Bytes from Lua.</summary>
     public struct LuaByteBuffer {
         public byte[] buffer;
 
@@ -163,8 +163,6 @@ end";
                 case long l: L.PushInteger(l); break;
                 case float f: L.PushNumber(f); break;
                 case double d: L.PushNumber(d); break;
-                case LuaByteBuffer bytes: L.PushBuffer(bytes.buffer); break;
-                case LuaFunction func: func.Push(); break;
                 default:
                     Marshal.WriteIntPtr(L.NewUserData(IntPtr.Size), GCHandle.ToIntPtr(GCHandle.Alloc(o)));
                     for (Type t = o.GetType(); L.GetField(LuaRegistry.Index, t.FullName) == LuaType.Nil; t = t.BaseType) L.Pop(1);
@@ -199,12 +197,10 @@ end";
             this.reference = reference;
         }
 
-        internal void Push() { L.RawGetInteger(LuaRegistry.Index, reference); }
-
         /// <summary>Calls the function in protected mode; a Lua error becomes a LuaException.</summary>
         public object[] Call(params object[] args) {
             int top = L.GetTop();
-            Push();
+            L.RawGetInteger(LuaRegistry.Index, reference);
             foreach (object arg in args) LuaState.Push(L, arg);
             if (L.PCall(args.Length, -1, 0) != LuaStatus.OK) {
                 string error = L.ToString(-1, false);
