@@ -114,9 +114,9 @@ namespace UnityEngine {
 
         public static void Run() {
             Stopwatch clock = Stopwatch.StartNew();
-            double last = 0;
-            while (Step((float)(clock.Elapsed.TotalSeconds - last))) {
-                last = clock.Elapsed.TotalSeconds;
+            double last = 0, now;
+            while (Step((float)((now = clock.Elapsed.TotalSeconds) - last))) {
+                last = now;
                 Thread.Sleep(15);
             }
         }
