@@ -16,12 +16,17 @@ public class SettingsAndResourcesTests {
             Restart();
             LocalData.Set_Item("name", "Li");
             LocalData.Set_Item("vol", 5);
+            LocalData.Set_Item("music", 0.5f);
+            LocalData.Set_Item("old", "x");
+            LocalData.Set_Item("old", null);
             LocalData.SaveData();
             Restart();
             Assert.Equal("Li", LocalData.Get_Item("name"));
             Assert.Equal("5", LocalData.Get_Item("vol"));
+            Assert.Equal("0.5", LocalData.Get_Item("music"));
+            Assert.Null(LocalData.Get_Item("old"));
             Assert.Null(LocalData.Get_Item("never"));
-            Assert.Equal("{\"name\":\"Li\",\"vol\":5}", PlayerPrefs.GetString("HahaMajiang"));
+            Assert.Equal("{\"name\":\"Li\",\"vol\":5,\"music\":0.5}", PlayerPrefs.GetString("HahaMajiang"));
         }
     }
 

@@ -50,7 +50,9 @@ namespace LuaFramework
         /// </summary>
         public static void Set_Item(string prop_name, object value)
         {
-            TargetData[prop_name] = new JsonData(value);
+            // null clears the key; JsonData takes no float, so it is stored as a double.
+            if (value == null) { ((IDictionary)TargetData).Remove(prop_name); return; }
+            TargetData[prop_name] = value is float ? new JsonData((double)(float)value) : new JsonData(value);
         }
         /// <summary>
         /// 存储数据
