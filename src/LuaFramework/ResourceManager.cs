@@ -14,9 +14,9 @@ namespace LuaFramework {
             new Dictionary<string, AssetBundle>();
         
         void OnDestroy() {
-            // shared is never assigned here, so the bundles in bundleDic are not unloaded on
-            // destroy.
+            // shared is never assigned here; the cached bundles are in bundleDic.
             if (shared != null) shared.Unload(true);
+            foreach (AssetBundle bundle in bundleDic.Values) bundle.Unload(true);
             Debug.Log("~ResourceManager was destroy!");
         }
 
