@@ -77,24 +77,18 @@ namespace LuaFramework
         //获取网络类型
         public static int GetNetType()
         {
-            int nettype;
-            nettype = ao.Call<int>("getNetType");
-            return nettype;
+            return ao.Call<int>("getNetType");
         }
 
         //获取网络信号强度
         public static int GetSignalStrength()
         {
-            int signalval;
-            signalval = ao.Call<int>("getSignalStrength");
-            return signalval;
+            return ao.Call<int>("getSignalStrength");
         }
         //获取手机电量
         public static int GetBatteryState()
         {
-            int life;
-            life = ao.Call<int>("getBatteryState");
-            return life;
+            return ao.Call<int>("getBatteryState");
         }
 
         /// <summary>
