@@ -55,12 +55,10 @@ namespace LuaFramework {
             // ReadAllBytes.
             if (bundleDic.ContainsKey(name) == false)
             {
-                byte[] stream = null;
-                AssetBundle bundle = null;
                 string uri = Util.DataPath + name + ".unity3d";
 
-				stream = File.ReadAllBytes(uri);
-				bundle = AssetBundle.CreateFromMemoryImmediate(stream);
+				byte[] bundleByte = File.ReadAllBytes(uri);
+				AssetBundle bundle = AssetBundle.CreateFromMemoryImmediate(bundleByte);
 				bundleDic.Add(name, bundle);
             }
             return bundleDic[name];
