@@ -169,8 +169,7 @@ namespace LuaFramework {
                 AskPackageData askData = new AskPackageData(AskWaitTime,AskWaitResponseTime);
                 askDatas.Add(socketId,askData);
             }else{
-                AskPackageData askData = askDatas[socketId];
-                askData.Reset();
+                askDatas[socketId].Reset();
             }
              
             Util.Log("socket "+socketId+" begin send ask package");
@@ -190,8 +189,7 @@ namespace LuaFramework {
                 Util.Log("this socket hasn't ask");
                 return;
             }
-            AskPackageData ads=askDatas[socketId];
-            ads.noEffect =true;
+            askDatas[socketId].noEffect =true;
             Util.Log("socket"+socketId+"hasStop");
         }
         /// <summary>
@@ -236,11 +234,12 @@ namespace LuaFramework {
         /// </summary>
         /// <param name="socketId">Socket identifier.</param>
         private void SendAsk(int socketId){
-            // Only reached from CheckAskPackage, which walks askDatas, so ads is never null here.
-            AskPackageData ads = GetAskPackageData(socketId);
+            // Only reached from CheckAskPackage, which walks askDatas, so askData is never null
+            // here.
+            AskPackageData askData = GetAskPackageData(socketId);
             ByteBufferForJava buffer = new ByteBufferForJava();
             buffer.WriteInt(500);
-            int nextSendId = ads.GetNextSendId();
+            int nextSendId = askData.GetNextSendId();
             buffer.WriteInt(nextSendId);
             Util.Log("------------------------>Next Send id:"+nextSendId);
             SendMessageToJava(socketId,buffer);
@@ -347,8 +346,7 @@ namespace LuaFramework {
         /// </summary>
         public static void ReceiveResponseHeartPackage(int socketId){
             if(heartDatas.ContainsKey(socketId)){
-                HeartPackageData hpd = heartDatas[socketId];
-                hpd.hasResponse = true;
+                heartDatas[socketId].hasResponse = true;
             }
         }
         /// <summary>
@@ -429,13 +427,13 @@ namespace LuaFramework {
                         int receiveId = buffer1.ReadInt();
                         Util.Log("------------------->Receive Id:"+receiveId);
                         int socketId = (int)_event["socketId"];
-                        AskPackageData a1 = GetAskPackageData(socketId);
-                        if(a1!=null){//如果没有启动请求服务器功能，就不判断连续性
+                        AskPackageData askData1 = GetAskPackageData(socketId);
+                        if(askData1!=null){//如果没有启动请求服务器功能，就不判断连续性
                             // A poll reply that arrives in sequence is consumed without being
                             // dispatched. Because this returns rather than breaks, any events
                             // still queued wait until the next frame.
-                            if(a1.CheckReceiveId(receiveId)){
-                                a1.ReTime();
+                            if(askData1.CheckReceiveId(receiveId)){
+                                askData1.ReTime();
                                 return;
                             }else{
                                 Util.Log("receiveId error:"+receiveId+" event:askEvent");
@@ -459,14 +457,14 @@ namespace LuaFramework {
 
                         //某个flag设置为true，变量一个Dictionary<int,AskPackageData>将连续Id判断出你来
                         int socketId2 = (int)_event["socketId"];
-                        AskPackageData a2 = GetAskPackageData(socketId2);
-                        if(a2!=null){//如果没有启动请求服务器功能，就不判断连续性
+                        AskPackageData askData2 = GetAskPackageData(socketId2);
+                        if(askData2!=null){//如果没有启动请求服务器功能，就不判断连续性
                             int receiveId2 = buffer2.ReadInt();
                             Util.Log("------------------->Receive Id:"+receiveId2);
                             // Any server message counts as activity, so the next poll is pushed
                             // back.
-                            a2.askWaitTime =0;//此消息可以延迟请求消息的发送，也可以作为请求消息同时存在，需要在接受到消息的时候重置请求推送等待时间
-                            if(!a2.CheckReceiveId(receiveId2)){
+                            askData2.askWaitTime =0;//此消息可以延迟请求消息的发送，也可以作为请求消息同时存在，需要在接受到消息的时候重置请求推送等待时间
+                            if(!askData2.CheckReceiveId(receiveId2)){
                                 Util.Log("receiveId error:"+receiveId2+" event:"+_event["eventKey"]);
                                 _event["eventKey"] = 14;
                                 _event ["eventValue"] = null;
@@ -487,13 +485,13 @@ namespace LuaFramework {
         public void SendConnect(int socketId) {
             // Sockets are created the first time and reused after that; calling this again just
             // reconnects the existing client.
-            SocketClient t = GetSocketById(socketId);
-            if(t==null){
-                t = new SocketClient(socketId);
-                t.OnRegister();
-                socketDic.Add(socketId,t);
+            SocketClient socket = GetSocketById(socketId);
+            if(socket==null){
+                socket = new SocketClient(socketId);
+                socket.OnRegister();
+                socketDic.Add(socketId,socket);
             }
-            t.SendConnect();
+            socket.SendConnect();
         }
 
         /// <summary>
@@ -501,9 +499,9 @@ namespace LuaFramework {
         /// </summary>
         /// <param name="buffer"></param>
         public void SendMessage(int socketId,ByteBuffer buffer){
-            SocketClient t = GetSocketById(socketId);
-            if(t!=null){
-                t.SendMessage(buffer);
+            SocketClient socket = GetSocketById(socketId);
+            if(socket!=null){
+                socket.SendMessage(buffer);
             }
         }
 
@@ -563,9 +561,9 @@ namespace LuaFramework {
         /// <param name="buffer">Buffer.</param>
         public void SendMessageToJava(int socketId,ByteBufferForJava buffer){
             // Messages for unknown socket ids are dropped without any notice.
-            SocketClient t = GetSocketById(socketId);
-            if(t!=null){
-                t.SendMessageToJave(buffer);
+            SocketClient socket = GetSocketById(socketId);
+            if(socket!=null){
+                socket.SendMessageToJave(buffer);
             }
         }
 
