@@ -234,8 +234,7 @@ namespace LuaFramework {
         /// </summary>
         /// <param name="socketId">Socket identifier.</param>
         private void SendAsk(int socketId){
-            // Only reached from CheckAskPackage, which walks askDatas, so askData is never null
-            // here.
+            // Only reached from CheckAskPackage, which walks askDatas, so askData is never null.
             AskPackageData askData = GetAskPackageData(socketId);
             ByteBufferForJava buffer = new ByteBufferForJava();
             buffer.WriteInt(500);
